@@ -11,10 +11,11 @@ namespace alvedor.Tests
     {
         private static readonly int proxyPort = FreePort();
         private const string csvHeader = "XMLファイル名,ダウンロード元URL,string要素数\r\n";
+        private const string pages = "http://www31.atwiki.jp/stalker_cs/pages/";
 
         static ProgramTests()
         {
-            // Read once, at the program's first download: every run goes through this port.
+            // Read once, at the first download: every run goes through this port.
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + proxyPort);
         }
         private static int FreePort()
@@ -66,11 +67,11 @@ namespace alvedor.Tests
         {
             Run(true, out string folder);
             Assert.Equal(csvHeader
-                + "st_items.xml,http://www31.atwiki.jp/stalker_cs/pages/15.html,3\r\n"
-                + "ui_st_mm.xml,http://www31.atwiki.jp/stalker_cs/pages/16.html,2\r\n"
-                + "st_empty.xml,http://www31.atwiki.jp/stalker_cs/pages/17.html,0\r\n"
-                + "st_missing.xml,http://www31.atwiki.jp/stalker_cs/pages/99.html,0\r\n"
-                + "a.xml/../../b,http://www31.atwiki.jp/stalker_cs/pages/16.html,2\r\n",
+                + "st_items.xml," + pages + "15.html,3\r\n"
+                + "ui_st_mm.xml," + pages + "16.html,2\r\n"
+                + "st_empty.xml," + pages + "17.html,0\r\n"
+                + "st_missing.xml," + pages + "99.html,0\r\n"
+                + "a.xml/../../b," + pages + "16.html,2\r\n",
                 File.ReadAllText(Path.Combine(folder, "DownloadedPages.csv")));
         }
 
@@ -78,14 +79,14 @@ namespace alvedor.Tests
         public void ReportsEachProblemAndGoesOn()
         {
             string output = Run(true, out string folder);
-            Assert.Contains("＊エラー：「http://www31.atwiki.jp/stalker_cs/pages/99.html」をダウンロードできません。", output);
+            Assert.Contains("＊エラー：「" + pages + "99.html」をダウンロードできません。", output);
             Assert.Contains("(st_empty.xml)" + Environment.NewLine + "＊エラー：Wikiウェブページを解析できないか（問題あり）、string要素が存在しません（問題なし）。", output);
             Assert.Contains("＊エラー：「eng_new/a.xml/../../b」を保存できません。", output);
             Assert.Equal(new[] { Path.Combine(folder, "DownloadedPages.csv") }, Directory.GetFiles(folder));
             Assert.Equal(new[] { Path.Combine(folder, "eng_new") }, Directory.GetDirectories(folder));
 
             output = Run(false, out folder);
-            Assert.Contains("＊エラー：「http://www31.atwiki.jp/stalker_cs/pages/14.html」をダウンロードできません。", output);
+            Assert.Contains("＊エラー：「" + pages + "14.html」をダウンロードできません。", output);
             Assert.Contains("＊エラー：Wikiインデックスページを解析できません。", output);
             Assert.Equal(csvHeader, File.ReadAllText(Path.Combine(folder, "DownloadedPages.csv")));
         }
