@@ -49,21 +49,21 @@ namespace alvedor
                 htmlPage = htmlPage.Replace("&quot;", "\"");
                 string xmlBuffer;
                 xmlBuffer = xmlHeader;
-                MatchCollection matches2 = wikiPageRE.Matches(htmlPage);
-                if (matches2.Count == 0)
+                MatchCollection stringMatches = wikiPageRE.Matches(htmlPage);
+                if (stringMatches.Count == 0)
                 {
                     Console.WriteLine("＊エラー：Wikiウェブページを解析できないか（問題あり）、string要素が存在しません（問題なし）。");
                 }
-                foreach (Match m in matches2)
+                foreach (Match m in stringMatches)
                 {
                     string id = m.Groups[2].Value;
                     string eng = AdjustText(m.Groups[3].Value);
-                    string rus = AdjustText(m.Groups[4].Value);
-                    if (rus == "")
+                    string jpn = AdjustText(m.Groups[4].Value);
+                    if (jpn == "")
                     {
-                        rus = eng;
+                        jpn = eng;
                     }
-                    xmlBuffer += "\t<string id=\"" + id + "\">\r\n\t\t<text>" + rus + "</text>\r\n\t</string>\r\n";
+                    xmlBuffer += "\t<string id=\"" + id + "\">\r\n\t\t<text>" + jpn + "</text>\r\n\t</string>\r\n";
                 }
                 xmlBuffer += xmlFooter;
                 if (!Directory.Exists("eng_new"))
@@ -79,7 +79,7 @@ namespace alvedor
                 {
                     Console.WriteLine("＊エラー：「" + "eng_new/" + kvp.Key + "」を保存できません。");
                 }
-                xmlPageCsv += kvp.Key + "," + kvp.Value + "," + matches2.Count + "\r\n";
+                xmlPageCsv += kvp.Key + "," + kvp.Value + "," + stringMatches.Count + "\r\n";
             }
             WriteFile("DownloadedPages.csv", xmlPageCsv, "UTF-8");
             Console.WriteLine("処理を完了しました。和訳XMLファイルは「eng_new」フォルダに格納されています。");
