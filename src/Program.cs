@@ -40,15 +40,13 @@ namespace alvedor
             foreach (KeyValuePair<string, string> kvp in xmlFiles)
             {
                 Console.WriteLine(kvp.Value + " (" + kvp.Key + ")");
-                string htmlPage;
-                htmlPage = DownloadAsString(kvp.Value);
+                string htmlPage = DownloadAsString(kvp.Value);
                 htmlPage = tagRE.Replace(htmlPage, "");
                 htmlPage = htmlPage.Replace("&lt;", "<");
                 htmlPage = htmlPage.Replace("&gt;", ">");
                 htmlPage = htmlPage.Replace("&nbsp;", " ");
                 htmlPage = htmlPage.Replace("&quot;", "\"");
-                string xmlBuffer;
-                xmlBuffer = xmlHeader;
+                string xmlBuffer = xmlHeader;
                 MatchCollection stringMatches = wikiPageRE.Matches(htmlPage);
                 if (stringMatches.Count == 0)
                 {
@@ -113,7 +111,7 @@ namespace alvedor
         {
             try
             {
-                System.IO.File.WriteAllText(FilePath, Buffer, Encoding.GetEncoding(BufferEncoding));
+                File.WriteAllText(FilePath, Buffer, Encoding.GetEncoding(BufferEncoding));
             }
             catch
             {
